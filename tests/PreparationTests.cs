@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Xunit;
 
 /// <summary>Records every step that DockerPreparation and VirtualizationPreparation drive.</summary>
@@ -69,5 +70,49 @@ public class PreparationTests
             Assert.Equal(help, error.VirtualizationHelp);
         }
         Assert.Equal(steps, Steps(r));
+    }
+}
+
+public class PrerequisitesTests
+{
+    [Fact]
+    public void OnlyHttpsFromDockersHostOnItsDefaultPortMayBeDownloaded()
+    {
+        Assert.True(DockerPrerequisites.AllowedDownload(new Uri("https://desktop.docker.com/win/main/amd64/Docker%20Desktop%20Installer.exe")));
+        foreach (string refused in new[] { "http://desktop.docker.com/x.exe", "https://desktop.docker.com.example.com/x.exe", "https://desktop.docker.com:8443/x.exe", "https://user:pass@desktop.docker.com/x.exe" })
+            Assert.False(DockerPrerequisites.AllowedDownload(new Uri(refused)), refused);
+    }
+
+    [Fact]
+    public void SignatureScriptDoublesApostrophesInThePath()
+    {
+        Assert.Contains("-LiteralPath 'C:\\Users\\N''Guessan\\Docker Desktop Installer.exe';", DockerPrerequisites.SignatureScript("C:\\Users\\N'Guessan\\Docker Desktop Installer.exe"));
+    }
+
+    static string WithPath(string path, Func<string> action)
+    {
+        string saved = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", path);
+        try { return action(); } finally { Environment.SetEnvironmentVariable("PATH", saved); }
+    }
+
+    [Fact]
+    public void CliPathSkipsUnusableEntriesAndTakesAQuotedOne()
+    {
+        // Linux paths can hold no invalid character, so only empty and quoted entries are tried here.
+        string cli = Path.Combine(Ui.Stubs, "docker.exe");
+        Assert.Equal(cli, WithPath(":" + Ui.Fresh() + ": \"" + Ui.Stubs + "\" ", DockerPrerequisites.CliPath));
+        Assert.Null(WithPath(Ui.Fresh(), DockerPrerequisites.CliPath));
+    }
+
+    [Fact]
+    public void ProbeReadsTheEngineTypeAndGivesNothingWhenTheCliFails()
+    {
+        var prerequisites = new DockerPrerequisites(message => { }, question => false);
+        Assert.Equal("linux", WithPath(Ui.Stubs, prerequisites.Probe));
+        string failing = Ui.Fresh();
+        File.WriteAllText(Path.Combine(failing, "docker.exe"), "#!/bin/sh\necho linux\nexit 1\n");
+        Assert.Equal(0, Ui.Exec("chmod", "+x \"" + Path.Combine(failing, "docker.exe") + "\""));
+        Assert.Equal("", WithPath(failing, prerequisites.Probe));
     }
 }

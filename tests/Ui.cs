@@ -117,27 +117,31 @@ static class Ui
     /// </summary>
     public static List<string> Click(Form form, string button, params Action<Form>[] steps)
     {
-        var seen = new List<string>(); var queue = new Queue<Action<Form>>(steps); string unexpected = null; bool pending = false;
+        var seen = new List<string>(); var queue = new Queue<Action<Form>>(steps); string failure = null; bool pending = false;
         var timer = new System.Windows.Forms.Timer { Interval = 150 };
         timer.Tick += delegate
         {
             Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form && f.Visible && f.DialogResult == DialogResult.None);
             if (dialog == null || pending) return;
             seen.Add(Text(dialog));
-            if (queue.Count == 0) { unexpected = Text(dialog); dialog.Close(); return; }
+            if (queue.Count == 0 || failure != null) { failure = failure ?? "unexpected dialog: " + Text(dialog); dialog.Close(); return; }
             Action<Form> step = queue.Dequeue();
             // Posted, so a dialog that this click opens is answered by the next ticks.
             pending = true;
-            dialog.BeginInvoke((Action)delegate { pending = false; step(dialog); });
+            dialog.BeginInvoke((Action)delegate
+            {
+                pending = false;
+                try { step(dialog); } catch (Exception error) { failure = "cannot answer " + Text(dialog) + ": " + error.Message; dialog.Close(); }
+            });
         };
         timer.Start();
         try
         {
             Get<Button>(form, button).PerformClick();
-            Wait(() => queue.Count == 0 && !Get<bool>(form, "busy"), "dialogs still expected: " + queue.Count);
+            Wait(() => (queue.Count == 0 || failure != null) && !pending && !Get<bool>(form, "busy"), "dialogs still expected: " + queue.Count);
         }
         finally { timer.Stop(); timer.Dispose(); }
-        Assert.True(unexpected == null, "unexpected dialog: " + unexpected);
+        Assert.True(failure == null, failure);
         return seen;
     }
 
