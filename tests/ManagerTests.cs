@@ -25,10 +25,10 @@ public class ManagerTests : IDisposable
     static string Running() { return string.Join(",", Json.Deserialize<string[]>(File.ReadAllText(Project("running.json")))); }
     static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
-    void Fill(string password = "motdepasse1", string confirm = "motdepasse1", string port = null)
+    void Fill(string port = null)
     {
         Ui.Set(m, "company", "Boutique Awa"); Ui.Set(m, "email", "admin@example.com"); Ui.Set(m, "user", "admin");
-        Ui.Set(m, "firstName", "Awa"); Ui.Set(m, "lastName", "Koné"); Ui.Set(m, "password", password); Ui.Set(m, "confirm", confirm);
+        Ui.Set(m, "firstName", "Awa"); Ui.Set(m, "lastName", "Koné"); Ui.Set(m, "password", "motdepasse1"); Ui.Set(m, "confirm", "motdepasse1");
         Ui.Set(m, "port", port ?? FreePort().ToString());
     }
 

@@ -138,7 +138,7 @@ static class Ui
         try
         {
             Get<Button>(form, button).PerformClick();
-            Wait(() => (queue.Count == 0 || failure != null) && !pending && !Get<bool>(form, "busy"), "dialogs still expected: " + queue.Count);
+            Wait(() => (queue.Count == 0 || failure != null) && !pending && !Get<bool>(form, "busy"), "a dialog never came or the work never ended");
         }
         finally { timer.Stop(); timer.Dispose(); }
         Assert.True(failure == null, failure);
@@ -155,8 +155,6 @@ static class Ui
         }
         Application.DoEvents();
     }
-
-    public static string Log(Form form) { Application.DoEvents(); return Get<TextBox>(form, "log").Text; }
 
     public static void Set(Form form, string field, string text) { Get<Control>(form, field).Text = text; }
 }
