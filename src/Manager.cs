@@ -371,7 +371,7 @@ class Manager : Form {
     string Docker(string args, string input, string binaryFile, string inputFile = null) {
         string dockerCommand = DockerPrerequisites.CliPath() ?? "docker.exe";
         var processStart = new ProcessStartInfo { FileName = dockerCommand, Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardErrorEncoding = Encoding.UTF8 };
-        var process = new Process { StartInfo = processStart };
+        using (var process = new Process { StartInfo = processStart }) {
         var error = new StringBuilder();
         // stderr is read asynchronously, so a full stderr pipe cannot block the process while
         // stdout is being read.
@@ -387,7 +387,7 @@ class Manager : Form {
         process.WaitForExit();
         if (process.ExitCode != 0) throw new Exception("L’opération a échoué. " + error.ToString());
         if (binaryFile == null && !String.IsNullOrWhiteSpace(output)) Report(output.Trim());
-        return output;
+        return output; }
     }
     /// <summary>
     /// Paths are quoted, but any quote character inside data would still break the argument string.
