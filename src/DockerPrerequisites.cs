@@ -84,7 +84,6 @@ internal class DockerPrerequisites : IDockerPreparation, IVirtualizationPreparat
 
     public bool HasDesktop() { return DesktopPath() != null; }
     public bool ConfirmDownload() { return confirm(
-null +
 "Docker Desktop est nécessaire pour faire fonctionner RenraRex sur ce PC. Voulez-vous le télécharger depuis Docker et ouvrir son installation officielle ?\n\n" +
 "Une connexion Internet est nécessaire. Suivez l’assistant Docker et vérifiez ses conditions d’utilisation. Windows peut demander une autorisation administrateur, l’activation de composants ou un redémarrage. Aucun redémarrage ne sera lancé par RenraRex."); }
 
@@ -288,7 +287,6 @@ null +
         if (WslReady()) { report("WSL est disponible."); return; }
         if (!File.Exists(WslPath())) throw new DockerActionRequired("Le composant WSL est introuvable dans cette version de Windows. Mettez Windows à jour puis reprenez la préparation de Docker.", false);
         if (!confirm(
-null +
 "WSL doit être installé ou activé pour Docker. RenraRex peut lancer automatiquement son installation officielle Windows.\n\n" +
 "Validez la demande administrateur de Windows. Cette étape active les composants nécessaires et télécharge WSL sans installer Ubuntu. Un redémarrage peut être nécessaire ; RenraRex ne redémarrera pas votre ordinateur. Continuer ?"))
             throw new DockerActionRequired("La préparation de WSL a été annulée. Reprenez-la avec Préparer Docker et WSL lorsque vous serez prêt.", false);
