@@ -130,7 +130,7 @@ class Manager : Form {
         // Every control already placed at or below y=376 moves down 155 px to free the band where
         // the share-address block is inserted next. This shift must run before those controls are
         // added, or they would move too.
-        foreach (Control itemControl in Controls) { Control c = (Control)itemControl; if (c.Top >= 376) c.Top += 155; }
+        foreach (Control c in Controls) { if (c.Top >= 376) c.Top += 155; }
         Label shareTitle = new Label { Text = "Adresse à partager aux collaborateurs", Location = new Point(30, 380), Size = new Size(825, 25), Font = new Font("Segoe UI", 10, FontStyle.Bold) }; Controls.Add(shareTitle);
         shareAddress.SetBounds(30, 410, 640, 28); shareAddress.ReadOnly = true; Controls.Add(shareAddress);
         copyAddress.Text = "Copier le lien"; copyAddress.SetBounds(685, 407, 170, 34); copyAddress.Click += delegate { if (copyAddress.Enabled && !String.IsNullOrEmpty(shareAddress.Text)) Clipboard.SetText(shareAddress.Text); }; Controls.Add(copyAddress);
@@ -141,14 +141,14 @@ class Manager : Form {
         // This second shift (84 px at or below y=343) also moves the share block just added, so
         // the access-mode area and share block stay together. Reordering these passes changes the
         // layout.
-        foreach (Control itemControl in Controls) { Control c = (Control)itemControl; if (c.Top >= 343) c.Top += 84; }
+        foreach (Control c in Controls) { if (c.Top >= 343) c.Top += 84; }
         // Everything except the title and intro becomes a local-mode control that is hidden for
         // the VPS and remote paths. Controls added later are not in this list unless added by
         // hand, as prepPanel is.
-        foreach (Control itemControl in Controls) { Control c = (Control)itemControl; if (c != title && c != info) { localControls.Add(c); c.Top += 60; } }
+        foreach (Control c in Controls) { if (c != title && c != info) { localControls.Add(c); c.Top += 60; } }
         // Makes room for the Docker preparation panel (y=178) and the deployment selector (y=128)
         // that are added afterwards. Both sit above the shifted controls.
-        foreach (Control itemControl in localControls) { Control c = (Control)itemControl; c.Top += 115; }
+        foreach (Control c in localControls) { c.Top += 115; }
         Panel prepPanel = new Panel { Location = new Point(30,178), Size = new Size(825,102), BorderStyle = BorderStyle.FixedSingle };
         Controls.Add(prepPanel); localControls.Add(prepPanel);
         Label prepTitle = new Label { Text = "1. Préparer Docker et WSL", Font = new Font("Segoe UI", 10, FontStyle.Bold), Location = new Point(12,9), Size = new Size(790,23) }; prepPanel.Controls.Add(prepTitle);
@@ -192,7 +192,7 @@ class Manager : Form {
         }
         deployment.SelectedIndexChanged += delegate {
             bool localMode = deployment.SelectedIndex == 0;
-            foreach (Control itemControl in localControls) { Control c = (Control)itemControl; c.Visible = localMode; }
+            foreach (Control c in localControls) { c.Visible = localMode; }
             vpsPanel.Visible = deployment.SelectedIndex == 1;
             remotePanel.Visible = deployment.SelectedIndex == 2;
             AutoScrollPosition = Point.Empty;
@@ -369,25 +369,25 @@ class Manager : Form {
     /// copied to the log. Otherwise stdout text is logged and returned.
     /// </summary>
     string Docker(string args, string input, string binaryFile, string inputFile = null) {
-        string dockerCommand = DockerPrerequisites.CliPath() ?? "docker.exe";
-        var processStart = new ProcessStartInfo { FileName = dockerCommand, Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardErrorEncoding = Encoding.UTF8 };
+        var processStart = new ProcessStartInfo { FileName = DockerPrerequisites.CliPath() ?? "docker.exe", Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardErrorEncoding = Encoding.UTF8 };
         using (var process = new Process { StartInfo = processStart }) {
-        var error = new StringBuilder();
-        // stderr is read asynchronously, so a full stderr pipe cannot block the process while
-        // stdout is being read.
-        process.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) { lock (error) error.AppendLine(e.Data); if (binaryFile == null) Report(e.Data); }};
-        process.Start(); process.BeginErrorReadLine();
-        if (input != null) { byte[] bytes = Encoding.UTF8.GetBytes(input); process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length); process.StandardInput.BaseStream.Flush(); }
-        if (inputFile != null) using (var source = File.OpenRead(inputFile)) source.CopyTo(process.StandardInput.BaseStream);
-        // stdin is always closed, so commands that read stdin see end of input instead of waiting.
-        process.StandardInput.Close();
-        string output = "";
-        if (binaryFile == null) output = process.StandardOutput.ReadToEnd();
-        else using (var file = new FileStream(binaryFile, FileMode.CreateNew, FileAccess.Write)) process.StandardOutput.BaseStream.CopyTo(file);
-        process.WaitForExit();
-        if (process.ExitCode != 0) throw new Exception("L’opération a échoué. " + error.ToString());
-        if (binaryFile == null && !String.IsNullOrWhiteSpace(output)) Report(output.Trim());
-        return output; }
+            var error = new StringBuilder();
+            // stderr is read asynchronously, so a full stderr pipe cannot block the process while
+            // stdout is being read.
+            process.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) { lock (error) error.AppendLine(e.Data); if (binaryFile == null) Report(e.Data); }};
+            process.Start(); process.BeginErrorReadLine();
+            if (input != null) { byte[] bytes = Encoding.UTF8.GetBytes(input); process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length); process.StandardInput.BaseStream.Flush(); }
+            if (inputFile != null) using (var source = File.OpenRead(inputFile)) source.CopyTo(process.StandardInput.BaseStream);
+            // stdin is always closed, so commands that read stdin see end of input instead of waiting.
+            process.StandardInput.Close();
+            string output = "";
+            if (binaryFile == null) output = process.StandardOutput.ReadToEnd();
+            else using (var file = new FileStream(binaryFile, FileMode.CreateNew, FileAccess.Write)) process.StandardOutput.BaseStream.CopyTo(file);
+            process.WaitForExit();
+            if (process.ExitCode != 0) throw new Exception("L’opération a échoué. " + error.ToString());
+            if (binaryFile == null && !String.IsNullOrWhiteSpace(output)) Report(output.Trim());
+            return output;
+        }
     }
     /// <summary>
     /// Paths are quoted, but any quote character inside data would still break the argument string.
@@ -619,7 +619,6 @@ class Manager : Form {
     void ApplyAccessEnvironment() {
         bool network = Read<int>(delegate { return accessMode.SelectedIndex; }) == 1;
         string host = network ? Read<string>(delegate { return serverHost.Text.Trim(); }) : "127.0.0.1";
-        UriHostNameType hostType = Uri.CheckHostName(host);
         if(Read<string>(delegate { return SelectedAccessUrl(); }).Length == 0) throw new Exception("Indiquez le nom réseau ou l’adresse IPv4 de ce serveur, sans http:// ni chemin.");
         string hostPort=Read<string>(delegate { return port.Text.Trim(); });
         string officialUrl="http://"+host+":"+hostPort;
